@@ -1,0 +1,5 @@
+namespace MStation.Interfaces
+{
+    public record struct NetDevice(int id, string ip, int port);
+
+}
