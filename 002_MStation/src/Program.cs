@@ -17,7 +17,7 @@ class Program
         string binDir = Path.GetDirectoryName(Environment.ProcessPath) ?? "";
         // In Production the web root is a wwwroot folder next to the binary folder, one level up;
         // otherwise it comes from the hosting environment.
-        string webDir = app.Environment.EnvironmentName == "Production" ? Path.GetDirectoryName(binDir) + "\\wwwroot" : Path.Combine(app.Environment.ContentRootPath, app.Environment.WebRootPath);
+        string webDir = app.Environment.EnvironmentName == "Production" ? Path.GetDirectoryName(binDir) + "/wwwroot" : Path.Combine(app.Environment.ContentRootPath, app.Environment.WebRootPath);
 
         //读配置
         var config = new ConfigurationBuilder()

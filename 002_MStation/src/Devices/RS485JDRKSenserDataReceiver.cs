@@ -186,14 +186,14 @@ namespace MStation.Devices
         {
             length = 0;
             // test filter, improve the speed of finding package
-            for (int i = start, addr = cache.Buffer[start]; i < cache.Used - 5; i++, addr = cache.Buffer[i]) {
+            for (int i = start, addr = cache.Buffer[start]; i <= cache.Used - 5; i++, addr = cache.Buffer[i]) {
                 // test function code
                 if (cache.Buffer[i + 1] == 3 && sensors.Any(s => s.sensor.address == addr)) {
                     // Only the low 4 bits of the count byte are used, so a frame is at most 20
                     // bytes long.
                     int data_length = cache.Buffer[i + 2] & 0xF;
                     // test crc16 field
-                    if (i + data_length + 3 < cache.Used - 2) {
+                    if (i + data_length + 5 <= cache.Used) {
                         int crc16 = HexHelper.CRC16(cache.Buffer, i, i + data_length + 3);
                         int tail16 = cache.Buffer[i + data_length + 3] << 8 | cache.Buffer[i + data_length + 4];
                         // pass all test

@@ -97,6 +97,18 @@ namespace MStation.Features
 
 
 
+    public static class ApiMapperExtensions
+    {
+        /// <summary>
+        /// Maps every interface method and answers GET on path with the JSON list of the mapped APIs.
+        /// </summary>
+        public static void MapInterfaces(this WebApplication app, IConfigurationSection conf, string path)
+        {
+            var apis = new ApiMapper(app, conf).MapInterfaces();
+            app.MapGet(path, () => Results.Content(apis, "application/json"));
+        }
+    }
+
     [AttributeUsage(AttributeTargets.Method)]
     public class ApiTest : Attribute
     {

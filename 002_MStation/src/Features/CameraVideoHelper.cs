@@ -36,17 +36,17 @@ namespace MStation.Features
             mss = new(ms["account"], int.Parse(ms["rtmp_port"]), int.Parse(ms["rtsp_port"]));
             webDir = configure["webDir"];
 
-            var vdir = $@"{webDir}\video";
+            var vdir = $@"{webDir}/video";
             if (!Directory.Exists(vdir)) Directory.CreateDirectory(vdir);
-            var tdir = $@"{vdir}\temp~";
+            var tdir = $@"{vdir}/temp~";
             if (!Directory.Exists(tdir)) Directory.CreateDirectory(tdir);
             return initial = Directory.Exists(vdir) && Directory.Exists(tdir);
         }
 
         #region helpers
 
-        private string VideoDir => $@"{webDir}\video";
-        private string TempDir => $@"{VideoDir}\temp~";
+        private string VideoDir => $@"{webDir}/video";
+        private string TempDir => $@"{VideoDir}/temp~";
 
         private string CodeStreamType(int cstype) => cstype switch
         {

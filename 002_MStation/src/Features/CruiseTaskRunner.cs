@@ -101,18 +101,18 @@ namespace MStation.Features
     /// </summary>
     private async Task Run(int[] routes)
     {
-      await BeginTaskRecord(task!);
+      await BeginTaskRecord(task!.Value);
 
       for (int i = 0; i < routes.Length; i++)
       {
         // Marks the route start; both the route timeout in TimedOut and the fixed-camera wait in
         // EndRouteRecord measure from here.
         startRoute = Environment.TickCount;
-        var route = dbe.QueryOne("PresetRoute", routes[i]) as PresetRoute;
+        var route = (PresetRoute)dbe.QueryOne("PresetRoute", routes[i])!;
         await Run(i, route!);
       }
 
-      await EndTaskRecord(task!, routes.Length);
+      await EndTaskRecord(task!.Value, routes.Length);
     }
 
     /// <summary>
@@ -128,7 +128,7 @@ namespace MStation.Features
       if (cuid >= 0)
       {
         // 解析获得巡航点信息
-        var points = GetPoints(route.camera_id, route?.points ?? "[]");
+        var points = GetPoints(route.camera_id, route.points ?? "[]");
         await BeginRouteRecord(index, route!, cid, cuid, points.Count);
 
         // Runs synchronously and blocks this thread through every move and dwell.

@@ -29,7 +29,7 @@ namespace MStation.Features
 
       // These four types have their own filters or sort orders; every other type needs deleted and
       // sort columns in its table.
-      var data = (type) switch
+      Object? data = (type) switch
       {
         "Dictionary" => this.dbc.Query<Dictionary>($"select * from {tn}"),
         "DictionaryV" => this.dbc.Query<DictionaryV>($"select * from {tn} order by full_sort"),

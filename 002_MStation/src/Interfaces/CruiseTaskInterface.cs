@@ -23,7 +23,7 @@ public class CruiseTaskInterface : BaseDataInterface
     [API(API.HttpMethod.NONE), ApiTest("tid=1&feedback=false")]
     public async Task<bool> Run(HttpRequest req, int tid, bool? feedback)
     {
-        CruiseTask task = dbe.QueryOne("CruiseTask", tid);
+        CruiseTask task = (CruiseTask)dbe.QueryOne("CruiseTask", tid)!;
         // Feedback to the manager is wanted only when feedback is exactly true; a missing value
         // counts as false.
         var port = feedback == true ? (int?)int.Parse(conf["ManagerTcpListenerPort"]) : null;
@@ -44,7 +44,7 @@ public class CruiseTaskInterface : BaseDataInterface
     [API(API.HttpMethod.NONE), ApiTest("tid=1")]
     public List<int> CameraList(int tid)
     {
-        CruiseTask task = dbe.QueryOne("CruiseTask", tid);
+        CruiseTask task = (CruiseTask)dbe.QueryOne("CruiseTask", tid)!;
         string routes = (task.routes?.Trim() ?? "");
         // Strips the first and last character, the enclosing brackets; for "[3, 5]" this leaves
         // "3, 5".

@@ -58,14 +58,12 @@ namespace MStation.Interfaces
     }
 
     [API(API.HttpMethod.NONE)]
-    public bool Command(int id) {
-      LightButton lb = dbe?.QueryOne("LightButton", id);
+    public async Task<bool> Command(int id) {
+      LightButton lb = (LightButton)dbe!.QueryOne("LightButton", id)!;
       var codes = GetCommandCode(lb.devices, lb.instruction??"");
       // 执行命令
       int count = 0;
-      // The async lambda is not awaited, so count is read below before the sends finish and may
-      // still be 0.
-      codes.ForEach(async c => count += (await SendInstruction(c.id, c.code))?1:0);
+      foreach (var c in codes) count += (await SendInstruction(c.id, c.code))?1:0;
       return count > 0;
     }
 
@@ -85,7 +83,7 @@ namespace MStation.Interfaces
     private List<LightStatus> GetLightStatus(List<LightCommandCode> codes) {
       var lst = new List<LightStatus>();
       // 灯光定义
-      List<Light>? lights = dbe?.List("Light");
+      List<Light>? lights = (dbe?.List("Light") as List<object>)?.Cast<Light>().ToList();
       // 灯光状态计算器
       var evaluator = new JSLightEvaluator(codes);
       lights?.ForEach(l => {

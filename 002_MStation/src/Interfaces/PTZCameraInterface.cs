@@ -132,12 +132,12 @@ namespace MStation.Interfaces
             // The device save runs only if the preset row resolves to positive ids.
             bool b1 = GetPresetPoint(pid, out int cid, out int cpid) && cam.PresetSave(cameraUsers[cid], 1, cpid, out msg);
 
-            string fd = $"{conf["webDir"]}\\image\\points";
+            string fd = $"{conf["webDir"]}/image/points";
             if (!Directory.Exists(fd)) Directory.CreateDirectory(fd);
 
-            // Snapshot path is "<webDir>\image\points\<cid>-<cpid>.jpg", e.g. camera 4, point 2
+            // Snapshot path is "<webDir>/image/points/<cid>-<cpid>.jpg", e.g. camera 4, point 2
             // gives "4-2.jpg".
-            bool b2 = b1 && cam.Capture(cameraUsers[cid], 1, $"{fd}\\{cid}-{cpid}.jpg", out erp);
+            bool b2 = b1 && cam.Capture(cameraUsers[cid], 1, $"{fd}/{cid}-{cpid}.jpg", out erp);
 
             // This runs even when the save or capture failed, and throws if no handle is stored
             // for cid.
@@ -164,7 +164,7 @@ namespace MStation.Interfaces
             string msg = "";
             bool bo1 = GetPresetPoint(pid, out int cid, out int cpid) && cam.PresetClean(cameraUsers[cid], 1, cpid, out msg);
 
-            string imagePath = conf["webDir"] + "\\image\\points";
+            string imagePath = conf["webDir"] + "/image/points";
             string imageUrl = $"{imagePath}/{cid}-{cpid}.jpg";
 
             if (File.Exists(imageUrl))

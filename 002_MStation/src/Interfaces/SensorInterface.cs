@@ -42,7 +42,7 @@ namespace MStation.Interfaces
                     List<Sensor> sensors = dbc.Query<Sensor>(senSql);
 
                     RS485JDRKSensorAdaptor adaptor = new (
-                        ed.id, ed.ip ?? "0.0.0.0", ed.port ?? -1, setting!, sensors
+                        ed.id, ed.ip ?? "0.0.0.0", ed.port ?? -1, setting!.Value, sensors
                     );
                     adaptors.Add(adaptor);
                 }

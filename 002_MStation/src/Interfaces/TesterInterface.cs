@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http;
 using MShared.Common;
 using Microsoft.Extensions.Primitives;
 using System.Collections.Generic;
-using MShared.Scanner;
 using Microsoft.Extensions.Configuration;
 using System.Net.Sockets;
 using System;

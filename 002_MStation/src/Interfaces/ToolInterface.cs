@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using MStation.Features;
+using MShared.Common;
 
 namespace MStation.Interfaces
 {

@@ -62,7 +62,7 @@ public class SQLiteConnector
         {
             // T needs a parameterless constructor; the fallback object would fail the cast
             // whenever T is not object.
-            T? obj = (T?)(System.Activator.CreateInstance(typeof(T)) ?? new object());
+            object? obj = System.Activator.CreateInstance(typeof(T)) ?? new object();
             foreach (PropertyInfo prop in typeof(T).GetProperties())
             {
                 if (dataTable.Columns.Contains(prop.Name))
@@ -101,7 +101,7 @@ public class SQLiteConnector
     /// </summary>
     public T? QueryOne<T>(string sql)
     {
-        T? obj = (T?)(System.Activator.CreateInstance(typeof(T)) ?? new object());
+        object? obj = System.Activator.CreateInstance(typeof(T)) ?? new object();
 
         var dataTable = GetDataTable(sql);
 

@@ -7,4 +7,4 @@ namespace MStation.Entities;
 /// <param name="log">巡航记录</param>
 /// <param name="video">巡航视频</param>
 /// <param name="deleted">是否删除</param>
-public record struct CruiseHistory(long id, string guid, long task_id, long begin, long? end, string log, string video, long deleted);
+public record struct CruiseHistory(long id, string guid, long task_id, string begin, string? end, string log, string video, long deleted);

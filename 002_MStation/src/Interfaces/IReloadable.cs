@@ -1,0 +1,7 @@
+namespace MStation.Interfaces
+{
+    public interface IReloadable
+    {
+        bool Reload();
+    }
+}
