@@ -67,6 +67,7 @@ public class CruiseTests : IClassFixture<Station>
         Assert.Contains("pointCount=1\n✓,route_end", log);
         Assert.Equal(JsonValueKind.String, history[2].ValueKind);
         Assert.Equal($"{guid}.ts", history[3].GetString());
+        Assert.Contains((await st.Json("/DB/List?type=CruiseHistory")).EnumerateArray(), h => h.GetProperty("guid").GetString() == guid);
         Assert.True((await st.Json("/CruiseTask/Stop")).GetBoolean());
     }
 }

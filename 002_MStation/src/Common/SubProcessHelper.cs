@@ -4,7 +4,8 @@ using MShared.Common;
 namespace MStation.Common
 {
     /// <summary>
-    /// Starts programs found on PATH and keeps each by its process id until it is stopped or exits.
+    /// Starts programs found on PATH and keeps each by its process id until it is stopped or exits;
+    /// their input is a pipe, so ffmpeg never takes over the service's terminal.
     /// </summary>
     public class SubProcessHelper
     {
@@ -18,7 +19,7 @@ namespace MStation.Common
         {
             try
             {
-                var p = Process.Start(new ProcessStartInfo(name, args) { UseShellExecute = false });
+                var p = Process.Start(new ProcessStartInfo(name, args) { UseShellExecute = false, RedirectStandardInput = true });
                 if (p == null) return -1;
                 lock (locker) { processes[p.Id] = p; }
                 return p.Id;
