@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using Xunit;
 
@@ -17,6 +16,18 @@ public class CameraTests : IClassFixture<Station>
         var cid = await st.InsertCamera(Station.FreePort());
         Assert.True((await st.Json($"/PTZCamera/Login?cid={cid}")).GetInt32() >= 0);
         return cid;
+    }
+
+    /// <summary>
+    /// A camera port and the media server's rtmp_port that accept connections.
+    /// </summary>
+    private (TcpListener camera, TcpListener media) Reachable()
+    {
+        var camera = new TcpListener(IPAddress.Loopback, 0);
+        var media = new TcpListener(IPAddress.Loopback, st.RtmpPort);
+        camera.Start();
+        media.Start();
+        return (camera, media);
     }
 
     private async Task<string> Current(int cid) => (await st.Json($"/PTZCamera/GetCurrent?cid={cid}")).GetRawText();
@@ -105,10 +116,7 @@ public class CameraTests : IClassFixture<Station>
     [Fact]
     public async Task ActivatePushesTheStreamUntilDeactivated()
     {
-        var camera = new TcpListener(IPAddress.Loopback, 0);
-        var media = new TcpListener(IPAddress.Loopback, st.RtmpPort);
-        camera.Start();
-        media.Start();
+        var (camera, media) = Reachable();
         var cid = await st.InsertCamera(((IPEndPoint)camera.LocalEndpoint).Port);
         try
         {
@@ -131,10 +139,7 @@ public class CameraTests : IClassFixture<Station>
     [Fact]
     public async Task DetectingRunsTheVisionProcessUntilStopped()
     {
-        var camera = new TcpListener(IPAddress.Loopback, 0);
-        var media = new TcpListener(IPAddress.Loopback, st.RtmpPort);
-        camera.Start();
-        media.Start();
+        var (camera, media) = Reachable();
         try
         {
             var cid = await st.InsertCamera(((IPEndPoint)camera.LocalEndpoint).Port);
