@@ -37,6 +37,8 @@ public class DeviceTests : IClassFixture<Station>
         var gid = await st.Insert("tb_ethernet_device", "name, type_id, ip, port, settings", $"'gw', 15, '127.0.0.1', {PortOf(gateway)}, '{{\"mode\":\"client\",\"ip\":\"127.0.0.1\",\"ports\":[{local}]}}'");
         await st.Insert("tb_rs485_device", "name, address, type_id, ethernet_device_id, interval", $"'th', 1, 8, {gid}, 100");
         await st.Insert("tb_rs485_device", "name, address, type_id, ethernet_device_id, interval", $"'co2', 6, 9, {gid}, 100");
+        // a CO sensor that never replies
+        await st.Insert("tb_rs485_device", "name, address, type_id, ethernet_device_id, interval", $"'co', 7, 10, {gid}, 100");
         Assert.True((await st.Json("/Sensor/Reload")).GetBoolean());
 
         // each sensor answers its first query only, so a reply that ends the buffer must be read at once
@@ -45,7 +47,7 @@ public class DeviceTests : IClassFixture<Station>
         {
             var query = await Receive(gateway);
             var hex = Convert.ToHexString(query.Buffer);
-            if (!queries.Add(hex)) continue;
+            if (hex.StartsWith("07") || !queries.Add(hex)) continue;
             var reply = hex.StartsWith("01") ? "01030401C800EB" : "0603020200";
             Assert.Equal(local, query.RemoteEndPoint.Port);
             await Send(gateway, Station.WithCrc(reply), query.RemoteEndPoint);
@@ -56,7 +58,7 @@ public class DeviceTests : IClassFixture<Station>
         var reading = JsonDocument.Parse(all.body).RootElement.EnumerateArray().Single(r => r.GetProperty("id").GetInt32() == gid);
         Assert.Equal("{\"humidity\":45.6,\"temperature\":23.5,\"co2\":512}", reading.GetProperty("values").GetRawText());
         var times = reading.GetProperty("times").GetString()!;
-        Assert.Matches($@"^WS={DateTime.Now:yyyy-MM-dd} [\d:.]+&CO2={DateTime.Now:yyyy-MM-dd} [\d:.]+$", times);
+        Assert.Matches($@"^WS={DateTime.Now:yyyy-MM-dd} [\d:.]+&CO2={DateTime.Now:yyyy-MM-dd} [\d:.]+&CO=0001-01-01 00:00:00\.000$", times);
 
         Assert.False((await st.Json("/Sensor/Send?id=9999&hex=010300000002C40B")).GetBoolean());
         Assert.True((await st.Json($"/Sensor/Send?id={gid}&hex=010300000002C40B")).GetBoolean());

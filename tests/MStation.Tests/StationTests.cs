@@ -37,7 +37,7 @@ public class StationTests : IClassFixture<Station>
     [Fact]
     public async Task DBEditsATableAndShowsItThroughItsView()
     {
-        var data = Base64(new { id = 99, name = "O'Hara gateway", type_id = 15, ip = "127.0.0.1", port = 9100, settings = new { mode = "client" }, sort = 3 });
+        var data = Base64(new { id = 99, name = "O'Hara gateway", type_id = 15, ip = "127.0.0.1", port = 9100, settings = new { mode = "client" }, sort = 3, remark = (string?)null });
         Assert.True((await st.Json($"/DB/Append?type=EthernetDevice&data={data}")).GetBoolean());
 
         var row = (await st.Json("/DB/List?type=EthernetDeviceV")).EnumerateArray().Single(d => d.GetProperty("name").GetString() == "O'Hara gateway");
@@ -46,10 +46,11 @@ public class StationTests : IClassFixture<Station>
         Assert.Equal("RS485_ETH", row.GetProperty("type_code").GetString());
         Assert.Equal("{\"mode\":\"client\"}", row.GetProperty("settings").GetString());
 
-        Assert.True((await st.Json($"/DB/Update?type=EthernetDevice&id={id}&data={Base64(new { port = 9200, remark = "moved" })}")).GetBoolean());
+        Assert.True((await st.Json($"/DB/Update?type=EthernetDevice&id={id}&data={Base64(new { port = 9200, remark = "moved", sort = (int?)null })}")).GetBoolean());
         var one = await st.Json($"/DB/QueryOne?type=EthernetDeviceV&id={id}");
         Assert.Equal(9200, one.GetProperty("port").GetInt32());
         Assert.Equal("moved", one.GetProperty("remark").GetString());
+        Assert.Equal(JsonValueKind.Null, one.GetProperty("sort").ValueKind);
         Assert.Equal("O'Hara gateway", (await st.Json($"/DB/QueryOne?type=EthernetDevice&id={id}")).GetProperty("name").GetString());
 
         Assert.True((await st.Json($"/DB/Delete?type=EthernetDevice&id={id}")).GetBoolean());

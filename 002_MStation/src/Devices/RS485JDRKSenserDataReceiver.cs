@@ -136,9 +136,9 @@ namespace MStation.Devices
         #endregion
 
         /// <summary>
-        /// Builds the values as one JSON object from the text fragments, and the times as
-        /// type=timestamp pairs joined with "&amp;". A sensor that has never replied shows
-        /// DateTime.MinValue.
+        /// Builds the values as one JSON object from the text fragments, skipping empty ones, and
+        /// the times as type=timestamp pairs joined with "&amp;". A sensor that has never replied
+        /// shows DateTime.MinValue.
         /// </summary>
         private string GetAllSensorData()
         {
@@ -146,7 +146,7 @@ namespace MStation.Devices
             string? values = "";
             string? times = "";
             foreach (var item in sensors) {
-                values += (values == "" ? "" : ",") + item.text;
+                values += (values == "" || string.IsNullOrEmpty(item.text) ? "" : ",") + item.text;
                 times += (times == "" ? "" : "&") + item.sensor.type_code + "=" + item.receivedTime.ToString("yyyy-MM-dd HH:mm:ss.fff");
             }
             values = "{" + values + "}";

@@ -59,6 +59,7 @@ namespace MStation.Features
       {
         this.task = task;
         this.guid = GetGUID16();
+        sb.Clear();
 
         // The listener is probed once with a TCP connect; if it is unreachable, the run still goes
         // ahead with sender left null and every Send returning false.
@@ -246,7 +247,7 @@ namespace MStation.Features
       {
         Logger.Info(this, msg);
         sb.AppendLine(msg);
-        // Single quotes are doubled so the accumulated log stays a valid SQL string literal.
+        // Single quotes are doubled so this run's log stays a valid SQL string literal.
         var sql = $"update tb_cruise_history set end=datetime(), log='{sb.ToString().Replace("'", "''")}' where guid='{guid}' ";
         dbc.ExecuteNonQuery(sql);
       }

@@ -146,10 +146,10 @@ namespace MStation.Features
         if (item.Key != "id" && Regex.IsMatch(item.Key, "^[A-Za-z_][A-Za-z0-9_]*$"))
         {
           // String, object and array values are quoted with single quotes doubled; numbers,
-          // booleans and null are emitted raw, and a null value becomes an empty string.
+          // booleans and null are emitted raw, and a null value becomes SQL null.
           var value = (item.Value != null && ((JsonElement)item.Value).ValueKind is JsonValueKind.String or JsonValueKind.Object or JsonValueKind.Array)
             ? ("'" + ((item.Value?.ToString()) ?? "").Replace("'", "''")) + "'"
-            : (item.Value?.ToString() ?? "");
+            : (item.Value?.ToString() ?? "null");
           names += (names == "" ? "" : ", ") + item.Key + "=" + value;
         }
       }
@@ -169,7 +169,7 @@ namespace MStation.Features
           names += (names == "" ? "" : ", ") + item.Key;
           var value = (item.Value != null && ((JsonElement)item.Value).ValueKind is JsonValueKind.String or JsonValueKind.Object or JsonValueKind.Array)
             ? ("'" + ((item.Value?.ToString()) ?? "").Replace("'", "''")) + "'"
-            : (item.Value?.ToString() ?? "");
+            : (item.Value?.ToString() ?? "null");
           values += (values == "" ? "" : ", ") + value;
         }
       }
