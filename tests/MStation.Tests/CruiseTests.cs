@@ -69,8 +69,11 @@ public class CruiseTests : IClassFixture<Station>
         Assert.Equal($"{guid}.ts", history[3].GetString());
         Assert.Contains((await st.Json("/DB/List?type=CruiseHistory")).EnumerateArray(), h => h.GetProperty("guid").GetString() == guid);
 
-        // a second run's history holds only its own log
-        var tid2 = await st.Insert("tb_cruise_task", "name, routes", $"'short', '[{r2}]'");
+        // a second run's history holds only its own log; its fixed-camera route, whose camera
+        // cannot log in, ends without waiting for its timeout
+        var unreachable = await st.Insert("tb_ethernet_device", "name, type_id, ip, settings", "'no port', 2, '127.0.0.1', '{\"ports\":[0,0]}'");
+        var r3 = await st.Insert("tb_preset_route", "name, camera_id, points, timeout", $"'fixed', {unreachable}, null, 60");
+        var tid2 = await st.Insert("tb_cruise_task", "name, routes", $"'short', '[{r2},{r3}]'");
         await Station.Poll(async () => { await st.Json($"/CruiseTask/Run?tid={tid2}"); return await st.Row($"select count(*) from tb_cruise_history where task_id={tid2}"); }, r => r[0].GetInt32() > 0);
         var log2 = await Station.Poll(() => st.Row($"select log from tb_cruise_history where task_id={tid2}"), r => r[0].ValueKind == JsonValueKind.String, 30);
         Assert.StartsWith($"task_begin: id={tid2}, name=short", log2[0].GetString());

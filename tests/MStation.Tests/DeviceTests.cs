@@ -60,9 +60,17 @@ public class DeviceTests : IClassFixture<Station>
         var times = reading.GetProperty("times").GetString()!;
         Assert.Matches($@"^WS={DateTime.Now:yyyy-MM-dd} [\d:.]+&CO2={DateTime.Now:yyyy-MM-dd} [\d:.]+&CO=0001-01-01 00:00:00\.000$", times);
 
+        // the due sensors are queried one after another, about 100 ms apart
+        while (gateway.Available > 0) await Receive(gateway);
+        var arrivals = new List<long>();
+        for (var clock = System.Diagnostics.Stopwatch.StartNew(); arrivals.Count < 7; arrivals.Add(clock.ElapsedMilliseconds)) await Receive(gateway);
+        var gaps = arrivals.Zip(arrivals.Skip(1), (a, b) => b - a).ToList();
+        Assert.True(gaps.Count(g => g < 50) <= 1, string.Join(", ", gaps));
+
         Assert.False((await st.Json("/Sensor/Send?id=9999&hex=010300000002C40B")).GetBoolean());
-        Assert.True((await st.Json($"/Sensor/Send?id={gid}&hex=010300000002C40B")).GetBoolean());
-        Assert.Equal("010300000002C40B", await Station.Poll(() => ReceiveHex(gateway), h => h == "010300000002C40B"));
+        var frame = Station.WithCrc("010300000001");
+        Assert.True((await st.Json($"/Sensor/Send?id={gid}&hex={frame.ToLower()}")).GetBoolean());
+        Assert.Equal(frame, await Station.Poll(() => ReceiveHex(gateway), h => h == frame));
     }
 
     [Fact]

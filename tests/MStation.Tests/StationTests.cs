@@ -80,10 +80,12 @@ public class StationTests : IClassFixture<Station>
         var rows = await st.Json("/Tool/Query?sql=" + Uri.EscapeDataString("select name from tb_light where name like 'tool%' order by name"));
         Assert.Equal("[[\"name\"],[\"tool a\"],[\"tool b\"]]", rows.GetRawText());
 
-        await st.Call("/DB/List?type=NoSuchType");
+        // a line longer than the writer's buffer lands whole
+        var type = "NoSuchType" + new string('X', 7000);
+        await st.Call("/DB/List?type=" + type);
         var (status, log) = await st.Call("/Tool/ReadLog?limit=3");
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Contains("无效的实体类名NoSuchType", log);
+        Assert.Contains($"无效的实体类名{type}\n", log);
         Assert.True(log.Split('\n').Length <= 4);
     }
 

@@ -71,8 +71,10 @@ namespace MStation.Devices
 
         public void Stop()
         {
-            // Stops the pulses before the listener, so no query is sent to a stopped listener.
-            heart?.Dispose();
+            // Stops the pulses, and waits for a running one and its sends, before the listener,
+            // so no query is sent to a stopped listener.
+            using var done = new ManualResetEvent(false);
+            if (heart?.Dispose(done) == true) done.WaitOne();
             heart = null;
             listener.Stop();
         }
@@ -82,12 +84,17 @@ namespace MStation.Devices
         private int counter = 0;
         private void Pulse()
         {
-            if (listener != null) {
-                int now = Environment.TickCount;
-                // Iterates over a snapshot because ScatterQueue reorders the queue while the sends
-                // are still running.
-                sensors.ToList().ForEach(async s => await TrySendOneSensor(s, now));
-                ScatterQueue();
+            // A pulse that finds the previous one still sending is skipped, so pulses never
+            // overlap and a sensor is not queried again before its send returns.
+            if (listener != null && Monitor.TryEnter(sensors)) {
+                try {
+                    int now = Environment.TickCount;
+                    // Sends one sensor after another, so the queries keep their spacing on the bus.
+                    sensors.ToList().ForEach(s => TrySendOneSensor(s, now).Wait());
+                    ScatterQueue();
+                }
+                catch (Exception e) { Logger.Error(this, e); }
+                finally { Monitor.Exit(sensors); }
             }
             // Logs once per 1024 pulses: counter values 1023, 2047, and so on.
             if ((counter++ & 0x3FF) == 0x3FF) Logger.Info(this, $"Pulse(), counter={counter}.");
@@ -95,7 +102,7 @@ namespace MStation.Devices
 
         private async Task TrySendOneSensor(SensorEx sensor, int now)
         {
-            if (now - sensor.sentTime > sensor.sensor.interval && sensor.hex != null) {
+            if (now - sensor.sentTime > sensor.sensor.interval && !string.IsNullOrEmpty(sensor.hex)) {
                 bool send = await listener!.Send(sensor.hex);
                 if (send) {
                     // Only a successful send resets the clock, so a failed send is retried on the

@@ -117,6 +117,7 @@ namespace MStation.Features
         public bool StopConcat(string guid, int count)
         {
             var stopped = StopProcess(GetConcatKey(guid));
+            var failed = 0;
             Logger.Info(this, $"StopConcat({guid}, count={count}), proc.stopped={stopped}");
             while (count-- > 0)
             {
@@ -128,9 +129,11 @@ namespace MStation.Features
                 catch (Exception ex) // 文件被其他进程锁住时，FileInUse
                 {
                     Logger.Error(this, ex);
+                    failed++;
                 }
             }
-            return count <= 0;
+            // True when every part file could be deleted.
+            return failed == 0;
         }
 
         public async Task<(bool, string)> StartDectecting(CameraSettingV cs, bool chase)
@@ -169,7 +172,7 @@ namespace MStation.Features
             get
             {
                 var list = new List<KeyValuePair<string, int>>();
-                foreach (var item in processes) list.Add(new KeyValuePair<string, int>(item.Key, item.Value));
+                lock (locker) foreach (var item in processes) list.Add(new KeyValuePair<string, int>(item.Key, item.Value));
                 return list;
             }
         }
@@ -205,7 +208,8 @@ namespace MStation.Features
 
         private bool StopProcess(string key)
         {
-            if (processes.ContainsKey(key))
+            // The check and the removal hold the lock together, as in TryStartProcess.
+            lock (locker) if (processes.ContainsKey(key))
             {
                 proc.Stop(processes[key]);
                 lock (locker) { processes.Remove(key); }
@@ -221,7 +225,7 @@ namespace MStation.Features
         {
             try
             {
-                var tcp = new TcpClient();
+                using var tcp = new TcpClient();
                 await tcp.ConnectAsync(ip, port);
                 tcp.Close();
                 return true;
@@ -232,7 +236,8 @@ namespace MStation.Features
         private bool TryStartProcess(string key, string name, string args)
         {
             proc.RemoveDeaths();
-            return processes.ContainsKey(key) || AddOneProcess(key, proc.Start(name, args));
+            // Under the lock, so two calls for one key never start two processes.
+            lock (locker) return processes.ContainsKey(key) || AddOneProcess(key, proc.Start(name, args));
         }
 
         private bool AddOneProcess(string key, int pid)

@@ -9,7 +9,7 @@ namespace MStation.Features
     public class CruiseStateSender
     {
         private const int HEADER = 2132812292;
-        private readonly Socket? socket;
+        private Socket? socket;
         private readonly int port;
         private readonly string ip = "";
 
@@ -17,7 +17,7 @@ namespace MStation.Features
         {
             this.ip = ip;
             this.port = port;
-            socket = ip.Length > 7 && port > 0 ? new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) : null;
+            socket = ip.Length >= 7 && port > 0 ? new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) : null;
         }
 
         public async Task<bool> Send(string msg)
@@ -34,7 +34,14 @@ namespace MStation.Features
         {
             try
             {
-                if (socket?.Connected == false) await socket.ConnectAsync(ip, port);
+                // A socket that was connected once cannot connect again, so each connect takes a new
+                // one.
+                if (socket?.Connected == false)
+                {
+                    socket.Close();
+                    socket = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    await socket.ConnectAsync(ip, port);
+                }
             }
             catch (Exception ex)
             {

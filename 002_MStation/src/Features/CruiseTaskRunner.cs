@@ -91,10 +91,11 @@ namespace MStation.Features
         await Run(routes);
       }
       catch (Exception e) { Logger.Error(this, e); }
-      // Reset even after an exception, so a later Start can run again.
-      stoping = true;
       Logger.Info(this, "Run() End, stop thread and close sender.");
       sender?.Close(); sender = null; thread = null;
+      // Reset even after an exception, and only after the cleanup, so a later Start can run again
+      // and keeps its own sender and thread.
+      stoping = true;
     }
 
     /// <summary>
@@ -201,12 +202,12 @@ namespace MStation.Features
     /// </summary>
     private async Task EndRouteRecord(int index, PresetRoute route, int cid, int cuid)
     {
-      // A route with no points string counts as a fixed camera, and its stop is delayed until the
-      // route timeout has elapsed. Example: timeout 60 with 12 s already spent gives a 48000 ms
-      // sleep.
+      // A route with no points string counts as a fixed camera, and when it ran its stop is
+      // delayed until the route timeout has elapsed. Example: timeout 60 with 12 s already spent
+      // gives a 48000 ms sleep. A route that did not run (stop or failed login) does not wait.
       bool fixedCamera = string.IsNullOrEmpty(route.points);
       int waiting = Convert.ToInt32(route.timeout) * 1000 - (Environment.TickCount - startRoute);
-      if (fixedCamera && waiting > 0)
+      if (fixedCamera && cuid >= 0 && waiting > 0)
       {
         Thread.Sleep(waiting);
       }
@@ -284,7 +285,7 @@ namespace MStation.Features
     {
       try
       {
-        var tcp = new System.Net.Sockets.TcpClient();
+        using var tcp = new System.Net.Sockets.TcpClient();
         await tcp.ConnectAsync(ip, port);
         tcp.Close();
         return true;

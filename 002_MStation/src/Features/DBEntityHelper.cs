@@ -68,6 +68,7 @@ namespace MStation.Features
       {
         // #2 生成SQL语句
         var assignments = GetAssignments(dict);
+        if (assignments == "") throw new Exception("参数无法解析.");
 
         string tn = GetTableName(type);
 

@@ -54,9 +54,9 @@ public class CameraInterface : BaseDataInterface
     public async Task<bool> Activate(int cid, int channel, int cstype)
     {
         var cs = CameraVideoHelper.GetCameraSetting(dbc, cid);
-        // A setting with id 0 or less means the camera was not found, which fails with an empty
-        // message.
-        var (result, msg) = cs.id > 0 ? await CameraVideoHelper.Instance.StartPushing(cs, channel, cstype) : (false, "");
+        // A missing setting, or one with id 0 or less, means the camera was not found, which fails
+        // with an empty message.
+        var (result, msg) = cs?.id > 0 ? await CameraVideoHelper.Instance.StartPushing(cs, channel, cstype) : (false, "");
         if( ! result ) { throw new Exception(msg); }
         return true;
     }
@@ -71,7 +71,7 @@ public class CameraInterface : BaseDataInterface
     public async Task<bool> StartDectecting(int cid, bool chase)
     {
         var cs = CameraVideoHelper.GetCameraSetting(dbc, cid);
-        if (cs.id > 0)
+        if (cs?.id > 0)
         {
             var (started, msg) = await CameraVideoHelper.Instance.StartDectecting(cs, chase);
             // The cached status is updated even when starting fails, recording it as not
@@ -110,9 +110,10 @@ public class CameraInterface : BaseDataInterface
         // Records are immutable, so the entry is replaced by a copy with the new status.
         if(i >= 0) { detectorCameras[i] = detectorCameras[i] with { detecting = detecting }; return; };
 
-        // Reads the table without the view, so fields that come only from the view stay unset; the
-        // result is null if no such id exists.
+        // Reads the table without the view, so fields that come only from the view stay unset; an
+        // id with no row is not added.
         var ent = dbc.QueryOne<EthernetDeviceV>($"select * from tb_ethernet_device where id={cid}");
+        if (ent.id != cid) return;
         var cam = Cast<CameraD>(ent);
         var setting = JsonSerializer.Deserialize<CameraSetting>(ent.settings ?? "{}") ?? defaultSettings;
         detectorCameras.Add(cam with { setting = setting, detecting = detecting });

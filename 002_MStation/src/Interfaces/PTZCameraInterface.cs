@@ -32,6 +32,8 @@ namespace MStation.Interfaces
             int handle = TryLogin(dbc, cid, out string msg);
             // Only a non-negative handle counts as a successful login; a negative one is never
             // stored and its message is thrown.
+            // A repeated login releases the earlier handle, so no session is left open on the camera.
+            if (handle >= 0 && cameraUsers.TryGetValue(cid, out int old)) cam.Logout(old, out _);
             if (handle >= 0) cameraUsers[cid] = handle;
             if (handle < 0) throw new Exception(msg);
             return handle;

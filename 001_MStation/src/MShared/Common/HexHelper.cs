@@ -15,9 +15,9 @@ namespace MShared.Common
             for (var i = 0; i < len; i++)
             {
                 var x = i << 1;
-                // Characters outside CHAR16 give IndexOf -1, and lowercase letters are outside it,
-                // so callers should uppercase and validate first.
-                var b = (CHAR16.IndexOf(hex[x]) << 4) + CHAR16.IndexOf(hex[x + 1]);
+                // Lowercase letters are read as uppercase; other characters outside CHAR16 give
+                // IndexOf -1, so callers should validate first.
+                var b = (CHAR16.IndexOf(char.ToUpper(hex[x])) << 4) + CHAR16.IndexOf(char.ToUpper(hex[x + 1]));
                 bytes[i] = (byte)b;
             }
             return bytes;

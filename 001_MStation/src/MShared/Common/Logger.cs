@@ -19,6 +19,9 @@ namespace MShared.Common
         /// </summary>
         static readonly string path = Path.GetDirectoryName(Environment.ProcessPath) + "/" + Path.GetFileNameWithoutExtension(Environment.ProcessPath) + ".log";
 
+        // One writer at a time, so appends and the rotation never overlap.
+        static readonly object locker = new();
+
         public static void Error(object sender, string msg)
         {
             PrintLine(Level.Error, sender, msg);
@@ -78,7 +81,7 @@ namespace MShared.Common
             };
 
             Console.WriteLine($"{head} {lc}: {msg}\r\n");
-            Append($"{head} {ls}: {msg}\r\n");
+            lock (locker) Append($"{head} {ls}: {msg}\r\n");
         }
 
         private static void Append(string msg)
@@ -98,7 +101,7 @@ namespace MShared.Common
         {
             using var file = File.Open(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
             using var writer = new StreamWriter(file);
-            writer.WriteAsync(msg);
+            writer.Write(msg);
             writer.Close();
             file.Close();
         }
