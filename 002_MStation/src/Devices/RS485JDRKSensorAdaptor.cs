@@ -14,7 +14,7 @@ namespace MStation.Devices
 
         private readonly int id;
         private readonly NetListener? listener;
-        private readonly RS485JDRKSenserDataReceiver receiver;
+        private readonly RS485JDRKSensorDataReceiver receiver;
         private System.Threading.Timer? heart;
 
         private readonly Queue<SensorEx> sensors = new();
@@ -38,7 +38,7 @@ namespace MStation.Devices
             }
 
             // init receiver
-            receiver = new RS485JDRKSenserDataReceiver(id, sensors);
+            receiver = new RS485JDRKSensorDataReceiver(id, sensors);
 
             // init detection of clientOrServer
             bool clientOrServer = setting.mode.ToLower().Contains("client");

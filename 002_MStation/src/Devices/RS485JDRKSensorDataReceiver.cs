@@ -6,7 +6,7 @@ using System.Text.Json;
 
 namespace MStation.Devices
 {
-    internal class RS485JDRKSenserDataReceiver
+    internal class RS485JDRKSensorDataReceiver
     {
         #region fields & properties
 
@@ -32,7 +32,7 @@ namespace MStation.Devices
         public record struct Package(int pos, int size, byte[] data);
 
         #endregion
-        public RS485JDRKSenserDataReceiver(int id, List<Sensor> sensors)
+        public RS485JDRKSensorDataReceiver(int id, List<Sensor> sensors)
         {
             // construct local sensor data for cache of data received 
             sensors.ForEach(s => this.sensors.Add(new SensorData(s)));
