@@ -92,7 +92,7 @@ namespace MStation.Features
             if (initial && await Available(cs.ip, cs.port))
             {
                 var args = $"-i {rtsp} -c copy -bsf:v h264_mp4toannexb -f mpegts \"{TempDir}/~{name}.ts\" ";
-                var key = GetPollingKey(name, cs.id, channel, cstype);
+                var key = GetPullingKey(name, cs.id, channel, cstype);
                 var result = TryStartProcess(key, "ffmpeg", args);
                 return (result, "");
             }
@@ -102,7 +102,7 @@ namespace MStation.Features
         }
 
         public bool StopPushing(long cid, int channel, int cstype) => StopProcess(GetPushingKey(cid, channel, cstype));
-        public bool StopPolling(string name, long cid, int channel, int cstype) => StopProcess(GetPollingKey(name, cid, channel, cstype));
+        public bool StopPulling(string name, long cid, int channel, int cstype) => StopProcess(GetPullingKey(name, cid, channel, cstype));
 
         public bool StartConcat(string guid, int count)
         {
@@ -202,7 +202,7 @@ namespace MStation.Features
         #region kernel methods
 
         private string GetPushingKey(long cid, int channel, int cstype) => $"push_rtmp-{cid}-{channel}-{cstype}";
-        private string GetPollingKey(string name, long cid, int channel, int cstype) => $"pull_mp4-{name}-{cid}-{channel}-{cstype}";
+        private string GetPullingKey(string name, long cid, int channel, int cstype) => $"pull_mp4-{name}-{cid}-{channel}-{cstype}";
         private string GetConcatKey(string guid) => "concat-mp4-" + guid;
         private string GetDetectingKey(long cid, int channel, int cstype) => $"pull_detecting_push-{cid}-{channel}-{cstype}";
 

@@ -188,7 +188,7 @@ namespace MStation.Features
       Logger.Info(this, msg);
       sb.AppendLine(msg);
 
-      // The recording key is guid plus route index, and StopPolling and StartConcat rely on this
+      // The recording key is guid plus route index, and StopPulling and StartConcat rely on this
       // same naming.
       var (started, err) = await CameraVideoHelper.Instance.StartPulling($"{guid}-{index}", CameraVideoHelper.GetCameraSetting(dbc, cid), 1, 1);
       Logger.Info(this, $"startPulling={started}, err={err}");
@@ -216,8 +216,8 @@ namespace MStation.Features
       Logger.Info(this, msg);
       sb.AppendLine(msg);
 
-      var stop = CameraVideoHelper.Instance.StopPolling($"{guid}-{index}", cid, 1, 1);
-      Logger.Info(this, $"stopPolling={stop}");
+      var stop = CameraVideoHelper.Instance.StopPulling($"{guid}-{index}", cid, 1, 1);
+      Logger.Info(this, $"stopPulling={stop}");
 
       // 路线结束消息
       var ss = await Send($"route_end: cid={cid}, rid={route.id}");
