@@ -81,10 +81,10 @@ namespace MStation.Devices
             var sensor = sensors.FirstOrDefault(s => s.sensor.address == pkg[0]);
             var type_code = sensor?.sensor.type_code ?? "";
             return type_code switch {
-                string s when s.StartsWith("WS") => GetPackageValue(ref pkg, out Int16 value, out Int16 temp) ? $"\"humidity\": {ff(value)}, \"temperature\": {ff(temp)}" : "",
+                string s when s.StartsWith("WS") => GetPackageValue(ref pkg, out Int16 value, out Int16 temp) ? $"\"humidity\": {FormatTenths(value)}, \"temperature\": {FormatTenths(temp)}" : "",
                 string s when s.StartsWith("CO2") => GetPackageValue(ref pkg, out Int16 value) ? $"\"co2\": {value}" : "",
                 string s when s.StartsWith("CO") => GetPackageValue(ref pkg, out Int16 value) ? $"\"co\": {value}" : "",
-                string s when s.StartsWith("ZS") => GetPackageValue(ref pkg, out Int16 value) ? $"\"noise\": {ff(value)}" : "",
+                string s when s.StartsWith("ZS") => GetPackageValue(ref pkg, out Int16 value) ? $"\"noise\": {FormatTenths(value)}" : "",
                 string s when s.StartsWith("PM") => GetPackageValue(ref pkg, out Int16 pm25, out Int16 pm10) ? $"\"pm25\": {pm25}, \"pm10\": {pm10}" : "",
                 string s when s.StartsWith("SJ") => GetPackageValue(ref pkg, out Int16 value) ? $"\"waterlog\": {value switch { 1 => 0, 2 => 1, _ => -1 }}" : "",
                 string s when s.StartsWith("TVOC") => GetPackageValue(ref pkg, out Int16 value) ? $"\"tvoc\": {value}" : "",
@@ -96,7 +96,7 @@ namespace MStation.Devices
         /// Divides the raw value by ten to one decimal place. For example, 253 gives "25.3" and -15
         /// gives "-1.5".
         /// </summary>
-        internal static string ff(Int16 n) => (1.0 * n / 10).ToString("N1");
+        internal static string FormatTenths(Int16 n) => (1.0 * n / 10).ToString("N1");
 
         #region raw values without decimal point
 

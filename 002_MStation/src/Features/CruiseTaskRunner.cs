@@ -63,8 +63,8 @@ namespace MStation.Features
 
         // The listener is probed once with a TCP connect; if it is unreachable, the run still goes
         // ahead with sender left null and every Send returning false.
-        var avaiable = ip != null && port.HasValue && await Available(ip ?? "", port ?? -1);
-        this.sender = avaiable ? new CruiseStateSender(ip ?? "", port ?? -1) : null;
+        var available = ip != null && port.HasValue && await Available(ip ?? "", port ?? -1);
+        this.sender = available ? new CruiseStateSender(ip ?? "", port ?? -1) : null;
 
         this.stoping = false;
         this.thread = new Thread(Run); thread?.Start();
@@ -176,7 +176,7 @@ namespace MStation.Features
       dbc.ExecuteNonQuery(sql);
 
       // 任务开始消息
-      var ss = await Send($"task_begin: tid={task.id}");
+      await Send($"task_begin: tid={task.id}");
     }
 
     /// <summary>
@@ -194,7 +194,7 @@ namespace MStation.Features
       Logger.Info(this, $"startPulling={started}, err={err}");
 
       // 路线开始消息
-      var ss = await Send($"route_begin: cid={cid}, rid={route.id}");
+      await Send($"route_begin: cid={cid}, rid={route.id}");
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ namespace MStation.Features
       Logger.Info(this, $"stopPulling={stop}");
 
       // 路线结束消息
-      var ss = await Send($"route_end: cid={cid}, rid={route.id}");
+      await Send($"route_end: cid={cid}, rid={route.id}");
     }
 
     /// <summary>

@@ -128,8 +128,7 @@ namespace MStation.Interfaces
         [ApiTest("pid=3")]
         public bool PresetPointSave(int pid)
         {
-            string msg = "", erp = "";
-            string xmg = "";
+            string msg = "", err = "";
 
             // The device save runs only if the preset row resolves to positive ids.
             bool b1 = GetPresetPoint(pid, out int cid, out int cpid) && cam.PresetSave(cameraUsers[cid], 1, cpid, out msg);
@@ -139,7 +138,7 @@ namespace MStation.Interfaces
 
             // Snapshot path is "<webDir>/image/points/<cid>-<cpid>.jpg", e.g. camera 4, point 2
             // gives "4-2.jpg".
-            bool b2 = b1 && cam.Capture(cameraUsers[cid], 1, $"{fd}/{cid}-{cpid}.jpg", out erp);
+            bool b2 = b1 && cam.Capture(cameraUsers[cid], 1, $"{fd}/{cid}-{cpid}.jpg", out err);
 
             // This runs even when the save or capture failed, and throws if no handle is stored
             // for cid.
@@ -147,14 +146,14 @@ namespace MStation.Interfaces
 
             // Stores the position as JSON, e.g. pan 10, tilt 20, zoom 3 gives {"p":10, "t":20,
             // "z":3}.
-            var xl = $"update tb_preset_point set data='{{\"p\":{pos.pan}, \"t\":{pos.tilt}, \"z\":{pos.zoom}}}', photo='{cid}-{cpid}.jpg' where camera_id={cid} and point_id={cpid}";
-            bool b3 = b2 && dbc.ExecuteNonQuery(xl) > 0;
+            var sql = $"update tb_preset_point set data='{{\"p\":{pos.pan}, \"t\":{pos.tilt}, \"z\":{pos.zoom}}}', photo='{cid}-{cpid}.jpg' where camera_id={cid} and point_id={cpid}";
+            bool b3 = b2 && dbc.ExecuteNonQuery(sql) > 0;
 
             // Once the device preset was saved, a failed capture or row update clears the preset
             // again so the device and database stay in step.
             if (b1 && !b3) PresetPointClean(pid);
 
-            if (!b3) throw new Exception(msg + erp + xmg);
+            if (!b3) throw new Exception(msg + err);
 
             return true;
         }
@@ -167,15 +166,15 @@ namespace MStation.Interfaces
             bool bo1 = GetPresetPoint(pid, out int cid, out int cpid) && cam.PresetClean(cameraUsers[cid], 1, cpid, out msg);
 
             string imagePath = conf["webDir"] + "/image/points";
-            string imageUrl = $"{imagePath}/{cid}-{cpid}.jpg";
+            string imageFile = $"{imagePath}/{cid}-{cpid}.jpg";
 
-            if (File.Exists(imageUrl))
+            if (File.Exists(imageFile))
             {
-                File.Delete(imageUrl);
+                File.Delete(imageFile);
             }
 
-            var xl = $"update tb_preset_point set data='', photo='' where camera_id={cid} and point_id={cpid}";
-            bool bo2 = dbc.ExecuteNonQuery(xl) > 0;
+            var sql = $"update tb_preset_point set data='', photo='' where camera_id={cid} and point_id={cpid}";
+            bool bo2 = dbc.ExecuteNonQuery(sql) > 0;
 
             // The non-short-circuit & evaluates both results; the image and row are cleared even
             // when the device clear failed.

@@ -19,7 +19,7 @@ namespace MStation.Interfaces
         [API(API.HttpMethod.NONE), ApiTest("ip=192.168.200.104&port=8084&step=0")]
         public async Task<bool> Debug(string ip, int port, int step)
         {
-            var hexs = new List<string>
+            var messages = new List<string>
             {
                 $"task_begin: tid={5}",
                 $"route_begin: cid={7}, rid={6}", $"route_end: cid={7}, rid={6}",   // 第一个站点开始和结束
@@ -28,7 +28,7 @@ namespace MStation.Interfaces
                 $"task_end: tid={5}"
             };
             var sender = new CruiseStateSender(ip, port);
-            var ret = await sender.Send(hexs[step]);
+            var ret = await sender.Send(messages[step]);
             sender.Close();
             return ret;
         }

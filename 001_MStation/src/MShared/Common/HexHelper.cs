@@ -52,11 +52,10 @@ namespace MShared.Common
         /// <returns></returns>
         public static bool Validate(string hex)
         {
-            // Despite its name, odd is true for even lengths; an empty string fails because the
-            // pattern needs one character.
-            var odd = hex.Length % 2 == 0;
+            // An empty string fails because the pattern needs one character.
+            var even = hex.Length % 2 == 0;
             var conform = new Regex(@"^[0-9A-F]+$").IsMatch(hex.ToUpper());
-            return odd && conform;
+            return even && conform;
         }
 
         /// <summary>

@@ -71,8 +71,7 @@ namespace MShared.Common
                 Level.Info => "I " + caller,
                 _ => " "
             };
-            var ls = l;
-            // ANSI colour codes go only to the console; the file gets the plain prefix ls.
+            // ANSI colour codes go only to the console; the file gets the plain prefix l.
             var lc = level switch
             {
                 Level.Error => $"\u001b[1;31m{l}\u001b[37m",
@@ -81,7 +80,7 @@ namespace MShared.Common
             };
 
             Console.WriteLine($"{head} {lc}: {msg}\r\n");
-            lock (locker) Append($"{head} {ls}: {msg}\r\n");
+            lock (locker) Append($"{head} {l}: {msg}\r\n");
         }
 
         private static void Append(string msg)
@@ -91,13 +90,13 @@ namespace MShared.Common
                 // The file is created so the size check after writing always finds it.
                 File.Create(path).Close();
             }
-            SafeWriteAsync(msg);
+            SafeWrite(msg);
             // Past 512000 bytes the log becomes the .~log backup, replacing any older one, and a
             // new empty log starts, so at most two files exist.
             BackupAndDeleteWhenOversize(512000);
         }
 
-        private static void SafeWriteAsync(string msg)
+        private static void SafeWrite(string msg)
         {
             using var file = File.Open(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
             using var writer = new StreamWriter(file);
