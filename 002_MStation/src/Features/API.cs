@@ -43,7 +43,7 @@ namespace MStation.Features
                 try
                 {
                     // 创建应用实例对象
-                    if (t.BaseType == typeof(BaseDataInterface)) instances.Add((BaseInterface)(BaseDataInterface)Activator.CreateInstance(t, new object[] { conf }));
+                    if (t.BaseType == typeof(BaseDataInterface)) instances.Add((BaseInterface)Activator.CreateInstance(t, new object[] { conf }));
                     else instances.Add((BaseInterface)Activator.CreateInstance(t));
                 }
                 catch (Exception e) { Logger.Error(this, e.Message + ", type=" + t.Name + "."); }

@@ -17,7 +17,7 @@ public class BaseInterface
     protected T? Cast<T>(object? obj)
     {
         string vstr = JsonSerializer.Serialize(obj);
-        return JsonSerializer.Deserialize<T>(vstr, (JsonSerializerOptions?)null) ?? default;
+        return JsonSerializer.Deserialize<T>(vstr);
     }
 
     public List<Delegate> handlers = new List<Delegate>();

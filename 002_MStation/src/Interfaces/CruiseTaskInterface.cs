@@ -48,7 +48,7 @@ public class CruiseTaskInterface : BaseDataInterface
         string routes = (task.routes?.Trim() ?? "");
         // Strips the first and last character, the enclosing brackets; for "[3, 5]" this leaves
         // "3, 5".
-        var temp = routes.Length >= 2 ? routes.Substring(1, routes.Length - 1 - 1) : "";
+        var temp = routes.Length >= 2 ? routes.Substring(1, routes.Length - 2) : "";
 
         // The list goes into the SQL text, so only digits, whitespace and commas pass.
         if (temp != "" && Regex.IsMatch(temp, @"^[\d\s,]+$"))

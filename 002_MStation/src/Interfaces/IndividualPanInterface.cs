@@ -38,11 +38,9 @@ namespace MStation.Interfaces
       var lst = dbc.Query<MStation.Entities.EthernetDeviceV>("select id, ip, name, port from vw_ethernet_device where deleted=0 and type_code='Pan' ");
       foreach (var item in lst)
       {
-        // The id is narrowed to int here, so lookups by id in the actions below compare against
-        // the converted value.
-        pans.Add(new IdName(Convert.ToInt32(item.id), item.name));
+        pans.Add(new IdName(item.id, item.name));
         // Convert.ToInt32 on a null port yields 0.
-        adaptors.Add(new IndividualPanAdaptor(Convert.ToInt32(item.id), item.ip??"", Convert.ToInt32(item.port)));
+        adaptors.Add(new IndividualPanAdaptor(item.id, item.ip??"", Convert.ToInt32(item.port)));
       }
       return true;
     }
